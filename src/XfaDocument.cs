@@ -1539,7 +1539,7 @@ namespace CaldaTra
 
         /// <inheritdoc cref="INativeXfaAPI"/>
         public static void ExtractShapes(IEnumerable<Shape> shapeTree, List<ExtractedShapeData> shapeList, string rootId,
-            int pageIdx, int? zIndex, string widgetID = null)
+            int pageIdx = 0, int? zIndex = null, string widgetID = null)
         {
             int count = 0;
             foreach (var shape in shapeTree)
