@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using TallComponents.PDF;
 using TallComponents.PDF.Annotations;
 using TallComponents.PDF.Annotations.Markups;
@@ -54,6 +55,9 @@ public abstract class AnnotationCreator<ImplementationType, NativeType> : Annota
 
     protected virtual void Update(Page page, NativeType native, ImplementationType implementation) { }
 
+    /// <summary>The points (PDF coordinates) of the annotation's own geometry; the rectangle follows them when there are any.</summary>
+    protected virtual IEnumerable<Point> Geometry(ImplementationType implementation) => null;
+
     public override BaseAnnotation Create(Page page, Annotation annotation, XfaDocument document)
     {
         if (annotation is not ImplementationType implementation)
@@ -96,6 +100,14 @@ public abstract class AnnotationCreator<ImplementationType, NativeType> : Annota
                 markup.CreationDate = native.CreationDate ?? DateTime.Now;
         }
         Update(page, native, target);
+        var points = Geometry(target)?.ToList();
+        if (points?.Count > 0)
+        {
+            target.Left = points.Min(p => p.X);
+            target.Bottom = points.Min(p => p.Y);
+            target.Width = points.Max(p => p.X) - target.Left;
+            target.Height = points.Max(p => p.Y) - target.Bottom;
+        }
     }
 }
 

@@ -58,6 +58,8 @@ public class LineAnnotationCreator : MarkupAnnotationCreator<Line, LineAnnotatio
         if (native.End is Position end)
             (line.X2, line.Y2) = ToPdf(page, end);
     }
+
+    protected override IEnumerable<Point> Geometry(Line line) => new[] { new Point(line.X1, line.Y1), new Point(line.X2, line.Y2) };
 }
 
 public class PolylineAnnotationCreator : MarkupAnnotationCreator<Polyline, PolylineAnnotation>
@@ -65,6 +67,8 @@ public class PolylineAnnotationCreator : MarkupAnnotationCreator<Polyline, Polyl
     protected override PolylineAnnotation CreateNative(Page page, Polyline polyline) => new() { Vertices = ToViewer(page, polyline.Points) };
 
     protected override void Update(Page page, PolylineAnnotation native, Polyline polyline) => polyline.Points = ToPdf(page, native.Vertices) ?? polyline.Points;
+
+    protected override IEnumerable<Point> Geometry(Polyline polyline) => polyline.Points;
 }
 
 public class PolygonAnnotationCreator : MarkupAnnotationCreator<Polygon, PolygonAnnotation>
@@ -72,6 +76,8 @@ public class PolygonAnnotationCreator : MarkupAnnotationCreator<Polygon, Polygon
     protected override PolygonAnnotation CreateNative(Page page, Polygon polygon) => new() { Vertices = ToViewer(page, polygon.Points) };
 
     protected override void Update(Page page, PolygonAnnotation native, Polygon polygon) => polygon.Points = ToPdf(page, native.Vertices) ?? polygon.Points;
+
+    protected override IEnumerable<Point> Geometry(Polygon polygon) => polygon.Points;
 }
 
 public class SquareAnnotationCreator : MarkupAnnotationCreator<Square, SquareAnnotation>
@@ -99,6 +105,8 @@ public class TextMarkupAnnotationCreator : MarkupAnnotationCreator<TextMarkup, T
             markup.MarkupType = type;
         markup.Quads = ToPdf(page, native.Quads) ?? markup.Quads;
     }
+
+    protected override IEnumerable<Point> Geometry(TextMarkup markup) => markup.Quads;
 }
 
 public class FreeTextAnnotationCreator : MarkupAnnotationCreator<FreeText, FreeTextAnnotation>
@@ -146,6 +154,8 @@ public class InkAnnotationCreator : MarkupAnnotationCreator<Ink, InkAnnotation>
         if (native.Paths != null)
             ink.Paths = native.Paths.Select(path => ToPdf(page, path)).ToList();
     }
+
+    protected override IEnumerable<Point> Geometry(Ink ink) => ink.Paths.SelectMany(path => path);
 }
 
 public class CustomAnnotationCreator : AnnotationCreator<TallComponents.PDF.Annotations.CustomAnnotations.CustomAnnotation, CaldaTra.CustomAnnotation>

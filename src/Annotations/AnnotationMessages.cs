@@ -19,8 +19,16 @@ public abstract class BaseAnnotation
     public string Author { get; set; }
     public DateTime? CreationDate { get; set; }
 
-    // Every public property, lists included, so a new property takes part without further code.
-    private string ContentKey() => JsonSerializer.Serialize(this, GetType());
+    // Every public property, lists included, so a new property takes part without further code. The IDs of other
+    // annotations are left out: when a reload renumbers every annotation, ContentHandler matches each old annotation
+    // to its new one (old UID set to the new UID), and a popup's or reply's reference would still hold the old number.
+    private string ContentKey()
+    {
+        var node = JsonSerializer.SerializeToNode(this, GetType()).AsObject();
+        node.Remove(nameof(PopupAnnotation.ParentID));
+        node.Remove(nameof(MarkupAnnotation.InReplyToID));
+        return node.ToJsonString();
+    }
 
     public override bool Equals(object obj) =>
         obj is BaseAnnotation other && (ReferenceEquals(this, other) || (other.GetType() == GetType() && other.ContentKey() == ContentKey()));
