@@ -4,7 +4,8 @@ namespace CaldaTra.Messages;
 
 public enum NavigationType { SetFocus, PageUp, PageDown, Uri }
 
-public enum ImageFormat { Png, Jpeg, Bmp, Gif, Webp }
+/// <summary>The image formats SkiaSharp can encode.</summary>
+public enum ImageFormat { Png, Jpeg, Webp }
 
 /// <summary>The viewer's copy of a dialog a form script asks for with app.execDialog.</summary>
 public class DialogDescription
