@@ -1706,7 +1706,7 @@ namespace CaldaTra
                 throw new ArgumentOutOfRangeException();
             }
             var spatialContext = new SpatialContext { PageHeight = (float)docProxy.Pages[pageIndex].Height, RootShape = null };
-            return GetShapes(spatialContext, contentHandler.ExtractedShapes[pageIndex]);
+            return GetShapes(spatialContext, contentHandler.ExtractedShapes[pageIndex], this);
         }
 
         /// <inheritdoc cref="INativeXfaAPI"/>
