@@ -92,12 +92,17 @@ public class ScriptTests
         Click("s.focus");
         Assert.Equal((NavigationType.SetFocus, 1, "y"), (navigations[0].NavigationType, navigations[0].PageNumber, navigations[0].RadioButtonValue));
 
-        Click("s.focusMissing");
-        Assert.Single(navigations);
-
         Click("s.pages");
         Assert.Equal(new[] { NavigationType.SetFocus, NavigationType.PageDown, NavigationType.PageUp, NavigationType.Uri }, navigations.Select(n => n.NavigationType));
         Assert.Equal("https://example.com/help", navigations[3].Destination);
+
+        // A field that is not there yet is tried again on the next state change.
+        Click("s.focusMissing");
+        Assert.Equal(4, navigations.Count);
+        document.Close();
+        Assert.True(document.Open(TestDocument.Bytes("xfa-form.json")));
+        TestDocument.Update(document, "form1.name", "Bob");
+        Assert.Equal(("form1.name", 0), (navigations[4].Destination, navigations[4].PageNumber));
     }
 
     [Fact]

@@ -16,8 +16,6 @@ public enum FileDialogIntent { Open, Save }
 
 public class AlertCheckbox
 {
-    public string Message { get; set; }
-    public bool Checked { get; set; }
 }
 
 public class SubmitFormOptions
