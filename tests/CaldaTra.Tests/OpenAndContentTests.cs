@@ -76,9 +76,10 @@ public class OpenAndContentTests
         Assert.Equal("2026-01-31", TestDocument.Widget(document, "form1.date").Value);
         Assert.False(((CheckboxWidget)TestDocument.Widget(document, "form1.agree")).Checked);
         Assert.Equal(4, name.ZIndex);
+        Assert.Equal(("Helvetica", 10.0, "#000000"), (name.Visuals.FontFamily, name.Visuals.FontSize, name.Visuals.TextColor));
 
         var shapeKinds = page.Shapes.Added.Select(s => s.GetType().Name).ToList();
-        Assert.Contains("TextShape", shapeKinds);
+        Assert.Contains(page.Shapes.Added.OfType<TextShape>(), s => s.Text == "Order total: 42" && s.Position == new Position(72, 52));
         Assert.Contains("PathShape", shapeKinds);
         Assert.Contains("PictureShape", shapeKinds);
         Assert.Contains("ArcPathShape", shapeKinds);
@@ -87,6 +88,7 @@ public class OpenAndContentTests
 
         Assert.Equal(new[] { "LinkAnnotation", "PopupAnnotation", "SquareAnnotation", "TextAnnotation", "TextAnnotation" },
             page.Annotations.Added.Select(a => a.GetType().Name).OrderBy(n => n));
+        Assert.Equal(new Position(400, 652), page.Annotations.Added.OfType<SquareAnnotation>().Single().Position);
         Assert.Equal("A reply", page.Annotations.Added.OfType<TextAnnotation>().Single(a => a.InReplyToID != null).Contents);
 
         Assert.Equal(widgets.Select(w => w.Name), document.GetWidgets(0).Select(w => w.Name));
