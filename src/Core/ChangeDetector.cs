@@ -51,33 +51,37 @@ public class ChangeDetector
 
     private static IList<T> Items<T>(ChangeCollections.GenericAdditions<T> additions) => additions?.Added ?? new List<T>();
 
-    private static ChangeCollections.GenericChanges<T> PlainChanges<T>(IList<T> before, IList<T> after) => new()
+    private static ChangeCollections.GenericChanges<T> PlainChanges<T>(IList<T> before, IList<T> after)
     {
-        Added = after.Except(before, ContentComparer<T>.Instance).ToList(),
-        Removed = before.Except(after, ContentComparer<T>.Instance).ToList(),
-    };
+        var beforeKeys = before.Select(ContentKey).ToList();
+        var afterKeys = after.Select(ContentKey).ToList();
+        return new()
+        {
+            Added = Except(after, afterKeys, beforeKeys),
+            Removed = Except(before, beforeKeys, afterKeys),
+        };
+    }
 
     private static ChangeCollections.GenericChangesWithUpdates<BaseWidget> PlainWidgetChanges(IList<BaseWidget> before, IList<BaseWidget> after)
     {
         var shallow = new ShallowWidgetComparison();
+        var beforeByWidget = before.ToLookup(w => w, ContentKey, shallow);
         return new ChangeCollections.GenericChangesWithUpdates<BaseWidget>
         {
             Added = after.Except(before, shallow).ToList(),
             Removed = before.Except(after, shallow).ToList(),
-            Updated = after.Where(a => before.Any(b => shallow.Equals(a, b) && !ContentComparer<BaseWidget>.Instance.Equals(a, b))).ToList(),
+            Updated = after.Where(a => beforeByWidget[a].Any(key => key != ContentKey(a))).ToList(),
         };
     }
 
-    /// <summary>Items are equal when their serialized content is.</summary>
-    private class ContentComparer<T> : IEqualityComparer<T>
+    /// <summary>Items are equal when their serialized content is; each item is serialized once.</summary>
+    private static string ContentKey<T>(T item) => item == null ? "" : item.GetType().Name + JsonSerializer.Serialize(item, item.GetType());
+
+    /// <summary>The distinct items whose key the other side lacks, as Enumerable.Except gives them.</summary>
+    private static IList<T> Except<T>(IList<T> items, IList<string> keys, IList<string> otherKeys)
     {
-        public static readonly ContentComparer<T> Instance = new();
-
-        private static string Key(T item) => item == null ? "" : item.GetType().Name + JsonSerializer.Serialize(item, item.GetType());
-
-        public bool Equals(T x, T y) => Key(x) == Key(y);
-
-        public int GetHashCode(T obj) => Key(obj).GetHashCode();
+        var seen = otherKeys.ToHashSet();
+        return items.Where((item, i) => seen.Add(keys[i])).ToList();
     }
 }
 
