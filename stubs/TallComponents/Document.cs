@@ -68,7 +68,17 @@ namespace TallComponents.PDF
             foreach (var p in read.Pages) Pages.Add(p);
             foreach (var f in read.Fields) Fields.Add(f);
             foreach (var f in read.EmbeddedFiles) EmbeddedFiles.Add(f);
+            var annotations = Pages.SelectMany(p => p.AllAnnotations()).ToList();
+            lastNumber = annotations.Select(a => a.Number).DefaultIfEmpty().Max();
+            foreach (var a in annotations) Number(a);
             foreach (var p in Pages) p.Link();
+        }
+
+        private int lastNumber;
+
+        internal void Number(Annotation annotation)
+        {
+            if (annotation.Number == 0) annotation.Number = ++lastNumber;
         }
 
         [JsonPropertyName("type")] public DocumentType DocumentType { get; set; }
@@ -196,6 +206,20 @@ namespace TallComponents.PDF
                     });
                 }
             }
+        }
+
+        // Markups (each followed by its popup), links, custom annotations, then annotations inside shapes, in document order.
+        internal IEnumerable<Annotation> AllAnnotations()
+        {
+            IEnumerable<Annotation> withPopup(Markup m) => m.Popup == null ? new Annotation[] { m } : new Annotation[] { m, m.Popup };
+            IEnumerable<Markup> withReplies(Markup m) => new[] { m }.Concat(m.Replies.SelectMany(withReplies));
+            IEnumerable<Annotation> inShapes(ShapeCollection shapes) => shapes.SelectMany(s => s switch
+            {
+                ShapeCollection inner => inShapes(inner),
+                Shapes.Annotations.AnnotationShape { Annotation: Markup m } => withReplies(m).SelectMany(withPopup),
+                _ => Enumerable.Empty<Annotation>(),
+            });
+            return Markups.SelectMany(withPopup).Concat(Links).Concat(Customs).Concat(inShapes(Content)).Concat(inShapes(Underlay));
         }
 
         internal void Link()

@@ -139,4 +139,45 @@ public class AnnotationTests
         Assert.Equal("hello", System.IO.File.ReadAllText(sent[0].Path));
         Assert.Equal("data:text/plain;base64,aGVsbG8=", sent[1].FileData);
     }
+
+    [Fact]
+    public void AnnotationsKeepTheirIdsWhenTheHistoryReloadsTheDocument()
+    {
+        var xfa = TestDocument.Open("xfa-form.json");
+        var known = xfa.GetContent().Pages[0].Annotations.Added;
+        var reply = known.OfType<TextAnnotation>().Single(a => a.InReplyToID != null);
+        TestDocument.Update(xfa, "form1.name", "Bob");
+        xfa.GetHistory().Undo();
+        xfa.GetHistory().Redo();
+
+        xfa.DeleteAnnotation(0, reply.UID);
+        Assert.Equal(reply.UID, Assert.Single(xfa.LastChange().Pages[0].Annotations.Removed).UID);
+
+        xfa.GetHistory().Undo();
+        Assert.Contains(xfa.GetAnnotations(0), a => a.UID == reply.UID);
+
+        xfa.Reset();
+        var square = known.OfType<SquareAnnotation>().Single();
+        square.Contents = "Changed";
+        xfa.UpdateAnnotation(0, square);
+        var updated = Assert.Single(xfa.LastChange().Pages[0].Annotations.Added);
+        Assert.Equal((square.UID, "Changed"), (updated.UID, updated.Contents));
+    }
+
+    [Fact]
+    public void AnnotationIdsStayValidAfterSigningAnotherDocumentAndAFlattenedFetch()
+    {
+        var square = Find<SquareAnnotation>();
+        var link = Find<LinkAnnotation>();
+        var other = TestDocument.Open("xfa-form.json");
+
+        TestDocument.Update(other, "form1.sign", "Grace Hopper");
+        document.DeleteAnnotation(0, square.UID);
+        document.Fetch(true);
+        document.DeleteAnnotation(0, link.UID);
+        other.Close();
+
+        Assert.DoesNotContain(Annotations, a => a.UID == square.UID || a.UID == link.UID);
+        Assert.Equal(link.UID, Assert.Single(document.LastChange().Pages[0].Annotations.Removed).UID);
+    }
 }

@@ -115,7 +115,7 @@ public class UpdateAndHistoryTests
 
         Assert.False(document.GetHistory().CanRedo);
         var page = Assert.Single(document.LastChange().Pages);
-        // The reload re-created every annotation; the content handler maps their IDs instead of reporting them.
+        // The reload reads every annotation back with its number, so none is reported as added or removed.
         Assert.Empty(page.Annotations.Added);
         Assert.Empty(page.Annotations.Removed);
         Assert.Equal("form1.age", Assert.Single(page.Widgets.Updated).Name);

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Text.Json.Serialization;
 using TallComponents.PDF.Colors;
 using TallComponents.PDF.Shapes;
@@ -13,7 +14,13 @@ namespace TallComponents.PDF.Annotations
 
     public abstract class Annotation
     {
-        [JsonIgnore] public virtual Page Page { get; set; }
+        private Page page;
+
+        // Like a PDF object number: written with the document and read back; a document gives one to each
+        // annotation that has none when it loads or when the annotation joins one of its pages.
+        [JsonInclude, JsonPropertyName("number")] internal int Number { get; set; }
+
+        [JsonIgnore] public virtual Page Page { get => page; set { page = value; value?.Document?.Number(this); } }
         public double Left { get; set; }
         public double Bottom { get; set; }
         public double Width { get; set; }
@@ -22,6 +29,12 @@ namespace TallComponents.PDF.Annotations
         public bool Invisible { get; set; }
 
         public virtual ShapeCollection CreateShapes(UserState state = UserState.Normal) => new ShapeCollection(Width, Height);
+
+        // The identity is the number, as in a PDF, so an annotation read again from the same bytes is the same one.
+        public override bool Equals(object obj) =>
+            obj is Annotation other && (Number == 0 || other.Number == 0 ? ReferenceEquals(this, other) : Number == other.Number);
+
+        public override int GetHashCode() => Number == 0 ? RuntimeHelpers.GetHashCode(this) : Number;
     }
 
     public class Link : Annotation
