@@ -155,14 +155,10 @@ namespace TallComponents.PDF
         internal List<Markup> TopMarkups
         {
             get => Markups.Where(m => m.InReplyTo == null).ToList();
-            set { Markups.Clear(); foreach (var m in value) AddWithReplies(m); }
+            set { Markups.Clear(); foreach (var m in value.SelectMany(WithReplies)) Markups.Add(m); }
         }
 
-        private void AddWithReplies(Markup m)
-        {
-            Markups.Add(m);
-            foreach (var r in m.Replies) AddWithReplies(r);
-        }
+        private static IEnumerable<Markup> WithReplies(Markup m) => new[] { m }.Concat(m.Replies.SelectMany(WithReplies));
 
         public ShapeCollection CreateShapes() => Content;
 
@@ -212,11 +208,10 @@ namespace TallComponents.PDF
         internal IEnumerable<Annotation> AllAnnotations()
         {
             IEnumerable<Annotation> withPopup(Markup m) => m.Popup == null ? new Annotation[] { m } : new Annotation[] { m, m.Popup };
-            IEnumerable<Markup> withReplies(Markup m) => new[] { m }.Concat(m.Replies.SelectMany(withReplies));
             IEnumerable<Annotation> inShapes(ShapeCollection shapes) => shapes.SelectMany(s => s switch
             {
                 ShapeCollection inner => inShapes(inner),
-                Shapes.Annotations.AnnotationShape { Annotation: Markup m } => withReplies(m).SelectMany(withPopup),
+                Shapes.Annotations.AnnotationShape { Annotation: Markup m } => WithReplies(m).SelectMany(withPopup),
                 _ => Enumerable.Empty<Annotation>(),
             });
             return Markups.SelectMany(withPopup).Concat(Links).Concat(Customs).Concat(inShapes(Content)).Concat(inShapes(Underlay));
