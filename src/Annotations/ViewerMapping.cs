@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using TallComponents.PDF;
-using TcColor = TallComponents.PDF.Colors.Color;
+using TCColor = TallComponents.PDF.Colors.Color;
 
 namespace CaldaTra;
 
@@ -11,16 +11,16 @@ namespace CaldaTra;
 internal static class ViewerMapping
 {
     /// <summary>Null stays null (no stroke, no fill), unlike Converters.ConvertColor which falls back to black.</summary>
-    public static string Color(TcColor color) => color == null ? null : Converters.ConvertColor(color);
+    public static string Color(TCColor color) => color == null ? null : Converters.ConvertColor(color);
 
     /// <summary>"#rrggbb" or "#rrggbbaa"; anything else gives null.</summary>
-    public static TcColor ParseColor(string color)
+    public static TCColor ParseColor(string color)
     {
         if (color == null || color.Length is not (7 or 9) || color[0] != '#'
             || !uint.TryParse(color.AsSpan(1), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var v))
             return null;
         if (color.Length == 7) v = (v << 8) | 0xff;
-        return new TcColor((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v);
+        return new TCColor((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v);
     }
 
     public static Position ToViewer(Page page, Point p) => new(p.X, page.Height - p.Y);

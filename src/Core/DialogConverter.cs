@@ -1,20 +1,20 @@
 using System.Collections.Generic;
 using System.Linq;
-using TcDialog = TallComponents.PDF.JavaScript.Scripting.Dialog;
+using TCDialog = TallComponents.PDF.JavaScript.Scripting.Dialog;
 
 namespace CaldaTra.Widgets.Util;
 
 public static partial class Converters
 {
     /// <summary>The viewer's copy of a dialog description, element by element.</summary>
-    public static DialogDescription ConvertDialogDescription(TcDialog.DialogDescription description) => new()
+    public static DialogDescription ConvertDialogDescription(TCDialog.DialogDescription description) => new()
     {
         Name = description.Name,
         Elements = ConvertDialogElements(description.Elements),
     };
 
-    private static IList<DialogElement> ConvertDialogElements(IList<TcDialog.DialogElement> elements) =>
-        (elements ?? new List<TcDialog.DialogElement>()).Select(e => new DialogElement
+    private static IList<DialogElement> ConvertDialogElements(IList<TCDialog.DialogElement> elements) =>
+        (elements ?? new List<TCDialog.DialogElement>()).Select(e => new DialogElement
         {
             Type = e.Type,
             Name = e.Name,

@@ -7,7 +7,7 @@ using TallComponents.PDF;
 using TallComponents.PDF.Shapes;
 using TallComponents.PDF.Transforms;
 using static CaldaTra.ViewerMapping;
-using TcColor = TallComponents.PDF.Colors.Color;
+using TCColor = TallComponents.PDF.Colors.Color;
 
 namespace CaldaTra;
 
@@ -74,7 +74,7 @@ public abstract class ShapeCreator
         return shape;
     }
 
-    protected static T Stroked<T>(T shape, ExtractedShapeData data, PathBuilder path, TcColor stroke, TcColor fill, double lineWidth) where T : PathShape
+    protected static T Stroked<T>(T shape, ExtractedShapeData data, PathBuilder path, TCColor stroke, TCColor fill, double lineWidth) where T : PathShape
     {
         shape.Path = path.ToString();
         shape.StrokeColor = Color(stroke);

@@ -1,11 +1,11 @@
 using System;
 using TallComponents.PDF.Forms.Fields.Barcodes.Properties;
-using TcBarcodeTextLocation = TallComponents.PDF.Forms.Fields.Barcodes.BarcodeTextLocation;
-using TcBorderStyle = TallComponents.PDF.Annotations.Widgets.BorderStyle;
-using TcColor = TallComponents.PDF.Colors.Color;
-using TcDateTimeFormat = TallComponents.PDF.Forms.Fields.DateTimeFormat;
-using TcOrientation = TallComponents.PDF.Orientation;
-using TcTextLocation = TallComponents.PDF.Forms.Fields.Barcodes.Properties.TextLocation;
+using TCBarcodeTextLocation = TallComponents.PDF.Forms.Fields.Barcodes.BarcodeTextLocation;
+using TCBorderStyle = TallComponents.PDF.Annotations.Widgets.BorderStyle;
+using TCColor = TallComponents.PDF.Colors.Color;
+using TCDateTimeFormat = TallComponents.PDF.Forms.Fields.DateTimeFormat;
+using TCOrientation = TallComponents.PDF.Orientation;
+using TCTextLocation = TallComponents.PDF.Forms.Fields.Barcodes.Properties.TextLocation;
 
 namespace CaldaTra.Widgets.Util;
 
@@ -22,9 +22,9 @@ public static partial class Converters
     private static T Map<T>(Enum value, T fallback) where T : struct, Enum =>
         Enum.TryParse(value.ToString(), out T result) && Enum.IsDefined(result) ? result : fallback;
 
-    public static TcTextLocation ConvertTextPositionInternal(TcBarcodeTextLocation location) => Map(location, TcTextLocation.Below);
+    public static TCTextLocation ConvertTextPositionInternal(TCBarcodeTextLocation location) => Map(location, TCTextLocation.Below);
 
-    public static BarcodeTextPosition ConvertTextPosition(TcTextLocation location) => Map(location, BarcodeTextPosition.Below);
+    public static BarcodeTextPosition ConvertTextPosition(TCTextLocation location) => Map(location, BarcodeTextPosition.Below);
 
     public static BarcodeCharacterEncoding ConvertCharacterEncoding(CharEncodingKind encoding) => Map(encoding, BarcodeCharacterEncoding.None);
 
@@ -35,14 +35,14 @@ public static partial class Converters
 
     public static BarcodeUpsMode ConvertUpsMode(UpsModeKind mode) => Map(mode, BarcodeUpsMode.Auto);
 
-    public static DateTimeWidgetFormat ConvertDateTimeFormat(TcDateTimeFormat format) => Map(format, DateTimeWidgetFormat.DateTime);
+    public static DateTimeWidgetFormat ConvertDateTimeFormat(TCDateTimeFormat format) => Map(format, DateTimeWidgetFormat.DateTime);
 
-    public static BaseVisualSettings.BorderStyleType ConvertBorderStyle(TcBorderStyle style) => Map(style, BaseVisualSettings.BorderStyleType.Solid);
+    public static BaseVisualSettings.BorderStyleType ConvertBorderStyle(TCBorderStyle style) => Map(style, BaseVisualSettings.BorderStyleType.Solid);
 
-    public static OrientationType ConvertOrientation(TcOrientation orientation) => Map(orientation, OrientationType.Portrait);
+    public static OrientationType ConvertOrientation(TCOrientation orientation) => Map(orientation, OrientationType.Portrait);
 
     /// <summary>"#rrggbb", or "#rrggbbaa" when not opaque; a null colour gives the fallback, or black when that is empty.</summary>
-    public static string ConvertColor(TcColor color, System.Drawing.Color fallback = default)
+    public static string ConvertColor(TCColor color, System.Drawing.Color fallback = default)
     {
         if (color != null) return Hex(color.R, color.G, color.B, color.A);
         return fallback.IsEmpty ? "#000000" : Hex(fallback.R, fallback.G, fallback.B, fallback.A);

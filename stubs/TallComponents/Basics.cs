@@ -11,7 +11,6 @@ namespace TallComponents.PDF.Colors
         public byte G { get; set; }
         public byte B { get; set; }
         public byte A { get; set; } = 255;
-        public static Color FromRgb(byte r, byte g, byte b) => new Color(r, g, b);
     }
 }
 

@@ -1,14 +1,11 @@
 // Stand-in for the TallComponents PDF library: the document (stored as JSON), pages, embedded files, write options and XFA page order.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using System.Text.Json.Serialization.Metadata;
 using TallComponents.PDF.Annotations;
 using TallComponents.PDF.Annotations.CustomAnnotations;
 using TallComponents.PDF.Annotations.Markups;
@@ -286,36 +283,10 @@ namespace TallComponents.PDF
                 DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
                 PreferredObjectCreationHandling = JsonObjectCreationHandling.Populate,
                 AllowOutOfOrderMetadataProperties = true,
-                TypeInfoResolver = new DefaultJsonTypeInfoResolver { Modifiers = { OmitDefaults } },
             };
             o.Converters.Add(new JsonStringEnumConverter(JsonNamingPolicy.CamelCase));
             o.Converters.Add(new ShapeJson());
             return o;
         }
-
-        // A property is left out when it still has the value a new object has (empty lists included),
-        // so documents stay short; loading gives the same default back. Base-class properties come first.
-        private static void OmitDefaults(JsonTypeInfo ti)
-        {
-            if (ti.Kind != JsonTypeInfoKind.Object || ti.Type.IsAbstract || ti.Type.IsValueType) return;
-            var ordered = ti.Properties.OrderBy(p => p.Order).ThenBy(p => Depth((p.AttributeProvider as MemberInfo)?.DeclaringType)).ToList();
-            ti.Properties.Clear();
-            foreach (var p in ordered) ti.Properties.Add(p);
-            object fresh;
-            try { fresh = Activator.CreateInstance(ti.Type, true); } catch (Exception) { return; }
-            foreach (var p in ti.Properties)
-            {
-                if (p.Get == null || ti.Type == typeof(Colors.Color) && p.Name != "a") continue;
-                var dflt = p.Get(fresh);
-                var type = p.PropertyType;
-                p.ShouldSerialize = (_, v) => !(Equals(v, dflt) || IsEmpty(v) && IsEmpty(dflt) || v != null && dflt != null && v is not IEnumerable
-                    && JsonSerializer.Serialize(v, type, Options) == JsonSerializer.Serialize(dflt, type, Options));
-            }
-        }
-
-        private static int Depth(Type t) => t == null ? 0 : 1 + Depth(t.BaseType);
-
-        private static bool IsEmpty(object v) =>
-            v is ICollection { Count: 0 } || v is ShapeCollection { Count: 0 } || v is WidgetXfaInfo { IsEmpty: true };
     }
 }

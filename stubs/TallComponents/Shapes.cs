@@ -38,7 +38,6 @@ namespace TallComponents.PDF.Shapes
         public Transform Transform { get; set; }
         public bool Clip { get; set; }
         public int Count => shapes.Count;
-        public Shape this[int index] => shapes[index];
 
         public void Add(Shape shape) => Insert(shapes.Count, shape);
 
@@ -54,12 +53,6 @@ namespace TallComponents.PDF.Shapes
             if (!shapes.Remove(shape)) return false;
             shape.Parent = null;
             return true;
-        }
-
-        public void Clear()
-        {
-            foreach (var s in shapes) s.Parent = null;
-            shapes.Clear();
         }
 
         public override Shape Clone()

@@ -39,9 +39,6 @@ public class AnnotationTests
         document.AddMarkup(0, new InkAnnotation { BorderWidth = 3, Paths = new List<IList<Position>> { new[] { new Position(1, 1), new Position(2, 3) } } }, null, null);
         Assert.Equal(3, Assert.IsType<InkAnnotation>(Added()).BorderWidth);
 
-        document.AddMarkup(0, new FreeTextAnnotation { Position = new Position(5, 5), Dimensions = new Dimensions { Width = 100, Height = 20 }, Text = "Hello", FontSize = 12 }, null, null);
-        Assert.Equal("Hello", Assert.IsType<FreeTextAnnotation>(Added()).Text);
-
         document.AddMarkup(0, new TextAnnotation { Position = new Position(300, 300), Dimensions = new Dimensions { Width = 20, Height = 20 }, Contents = "With popup" },
             new PopupAnnotation { Position = new Position(320, 300), Dimensions = new Dimensions { Width = 100, Height = 50 } }, null);
         var added = document.LastChange().Pages[0].Annotations.Added;

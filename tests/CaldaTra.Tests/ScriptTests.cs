@@ -145,19 +145,27 @@ public class ScriptTests
     public void AttachmentsAreEmbeddedFromThePickerAndSentAsTempFiles()
     {
         // CustomJSDoc strips leading separators from the picked path, so the picker answers with a relative one.
-        pickedFile = "notes.txt";
-        File.WriteAllText(pickedFile, "hello");
+        try
+        {
+            pickedFile = "notes.txt";
+            File.WriteAllText(pickedFile, "hello");
 
-        Click("s.attach");
+            Click("s.attach");
 
-        var sent = Assert.Single(sentFiles);
-        Assert.Equal(FileLaunchType.Temp, sent.LaunchType);
-        Assert.Equal("hello", File.ReadAllText(sent.Path));
+            var sent = Assert.Single(sentFiles);
+            Assert.Equal(FileLaunchType.Temp, sent.LaunchType);
+            Assert.Equal("hello", File.ReadAllText(sent.Path));
 
-        pickedFile = "tool.exe";
-        File.WriteAllText(pickedFile, "MZ");
-        Click("s.attach");
-        Assert.Single(sentFiles);
+            pickedFile = "tool.exe";
+            File.WriteAllText(pickedFile, "MZ");
+            Click("s.attach");
+            Assert.Single(sentFiles);
+        }
+        finally
+        {
+            File.Delete("notes.txt");
+            File.Delete("tool.exe");
+        }
     }
 
     [Fact]

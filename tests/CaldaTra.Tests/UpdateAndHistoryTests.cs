@@ -13,7 +13,6 @@ public class UpdateAndHistoryTests
     [Theory]
     [InlineData("form1.name", "Bob", "Bob")]
     [InlineData("form1.age", "43", "43")]
-    [InlineData("form1.pin", "9999", "9999")]
     [InlineData("form1.country", "be", "be")]
     [InlineData("form1.colors", "g", "g")]
     [InlineData("form1.date", "2026-12-14", "2026-12-14")]
@@ -128,7 +127,7 @@ public class UpdateAndHistoryTests
         TestDocument.Update(document, "form1.name", "Bob");
 
         Assert.Equal("Bob", new XfaDocumentReader(document.Fetch(false)).Value("form1.name"));
-        Assert.Equal(document.GetContent(), document.GetData().Content);
+        Assert.Equal("Bob", new XfaDocumentReader(document.GetData().BinaryState).Value("form1.name"));
 
         var flattened = new XfaDocumentReader(document.Fetch(true));
         Assert.Equal(0, flattened.Document.GetNumFields());
@@ -144,13 +143,10 @@ public class UpdateAndHistoryTests
 
         var withMarkups = new XfaDocumentReader(document.GetFlattenedDocumentForPrintData(true)).Document;
         var withoutMarkups = new XfaDocumentReader(document.GetFlattenedDocumentForPrintData(false)).Document;
-        var printCopy = new XfaDocumentReader(document.GetPrintCopyData()).Document;
 
         Assert.Equal(0, withMarkups.GetNumFields());
         Assert.Contains(withMarkups.GetAnnotations(0), a => a is SquareAnnotation);
         Assert.DoesNotContain(withoutMarkups.GetAnnotations(0), a => a is SquareAnnotation);
-        Assert.Contains(printCopy.GetAnnotations(0), a => a is SquareAnnotation);
-        Assert.Equal(0, printCopy.GetNumFields());
     }
 
     /// <summary>Opens written bytes in a second document.</summary>

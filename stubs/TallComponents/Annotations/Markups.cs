@@ -82,7 +82,6 @@ namespace TallComponents.PDF.Annotations.Markups
 
         public string Contents { get; set; }
         public string Author { get; set; }
-        public string Subject { get; set; }
         public DateTime CreationDate { get; set; }
         public Color Color { get; set; }
         public double BorderWidth { get; set; } = 1;

@@ -108,11 +108,6 @@ namespace TallComponents.PDF.Annotations.Widgets
         private IEnumerable<XfaActionCollection> All =>
             new[] { ClickActions, ChangeActions, MouseEnterActions, MouseExitActions, MouseUpActions, MouseDownActions, EnterActions, ExitActions };
 
-        internal bool IsEmpty
-        {
-            get { foreach (var c in All) if (c != null && c.Count > 0) return false; return true; }
-        }
-
         internal void SetOwners(Field field, Widget widget)
         {
             foreach (var c in All)

@@ -142,8 +142,6 @@ namespace TallComponents.PDF.Forms.Fields
 
     public class ListOption
     {
-        public ListOption() { }
-        public ListOption(string displayName, string exportName) { DisplayName = displayName; ExportName = exportName; }
         public string DisplayName { get; set; }
         public string ExportName { get; set; }
     }

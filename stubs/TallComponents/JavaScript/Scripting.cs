@@ -26,25 +26,17 @@ public class SubmitFormOptions
     public bool IncludeEmpty { get; set; }
 }
 
-public class JavaScriptFactory
+public abstract class JavaScriptFactory
 {
-    private XFAHost defaultHost;
-    private App defaultApp;
-    private Doc defaultDoc;
-    private Soap.Soap defaultSoap;
-
-    protected virtual XFAHost CreateXFAHost() => defaultHost ??= new XFAHost();
-    protected virtual Doc CreateDoc(Document document) =>
-        defaultDoc?.PdfDocument == document ? defaultDoc : defaultDoc = new PlainDoc(document);
-    protected virtual App CreateApp() => defaultApp ??= new App();
-    protected virtual Soap.Soap CreateSoap() => defaultSoap ??= new Soap.Soap();
+    protected abstract XFAHost CreateXFAHost();
+    protected abstract Doc CreateDoc(Document document);
+    protected abstract App CreateApp();
+    protected abstract Soap.Soap CreateSoap();
 
     internal XFAHost GetXFAHost() => CreateXFAHost();
     internal Doc GetDoc(Document document) => CreateDoc(document);
     internal App GetApp() => CreateApp();
     internal Soap.Soap GetSoap() => CreateSoap();
-
-    private sealed class PlainDoc(Document document) : Doc(document);
 }
 
 public class App
