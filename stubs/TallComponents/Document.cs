@@ -227,6 +227,8 @@ namespace TallComponents.PDF
     public class EmbeddedFile
     {
         public string FileName { get; set; }
+        // The name a script gave importDataObject; exportDataObject finds the file by it.
+        [JsonInclude, JsonPropertyName("name")] internal string Name { get; set; }
         public string Description { get; set; }
         public byte[] Data { get; set; }
         public void Write(Stream stream) => stream.Write(Data ?? Array.Empty<byte>());
@@ -265,8 +267,8 @@ namespace TallComponents.PDF
         public IEnumerable<XfaPageObject> GetPageObjectsInZOrder(int pageIndex)
         {
             var page = Document.Pages[pageIndex];
-            return page.Content.Select(s => new XfaPageObject { Shape = s })
-                .Concat(page.Widgets.Select(w => new XfaPageObject { Widget = w })).ToList();
+            return page.Underlay.Concat(page.Content).Select(s => new XfaPageObject { Shape = s })
+                .Concat(page.Widgets.Where(w => !w.Invisible).Select(w => new XfaPageObject { Widget = w })).ToList();
         }
     }
 

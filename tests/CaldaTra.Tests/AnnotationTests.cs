@@ -124,6 +124,22 @@ public class AnnotationTests
     }
 
     [Fact]
+    public void FlattenedMarkupsShowUnderTheContentOfXfaPages()
+    {
+        var xfa = TestDocument.Open("xfa-form.json");
+        var before = xfa.GetShapes(0).Count;
+
+        xfa.FlattenAnnotation(0, xfa.GetAnnotations(0).OfType<SquareAnnotation>().Single().UID);
+
+        var shapes = xfa.GetShapes(0);
+        Assert.DoesNotContain(xfa.GetAnnotations(0), a => a is SquareAnnotation);
+        Assert.Equal(before + 1, shapes.Count);
+        var square = Assert.IsType<PathShape>(shapes[0]);
+        Assert.Equal(("#ff0000", new Position(400.5, 652.5)), (square.StrokeColor, square.Position));
+        Assert.True(square.ZIndex < shapes[1].ZIndex);
+    }
+
+    [Fact]
     public void OpeningAnAttachmentSendsTheFile()
     {
         var sent = new List<SendFileEventArgs>();

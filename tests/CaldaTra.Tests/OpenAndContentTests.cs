@@ -68,6 +68,8 @@ public class OpenAndContentTests
         Assert.Equal(new[] { "TextWidget", "NumericWidget", "PasswordWidget", "CheckboxWidget", "RadioButtonWidget", "RadioButtonWidget",
             "DropDownWidget", "ListBoxWidget", "DateTimeWidget", "BarcodeWidget", "PushButtonWidget", "PushButtonWidget", "ImageWidget", "SignatureWidget" },
             widgets.Select(w => w.GetType().Name));
+        // form1.age's second widget is hidden: hidden XFA fields are not laid out.
+        Assert.Single(widgets, w => w.Name == "form1.age");
         var name = widgets[0];
         Assert.Equal("Ann", name.Value);
         Assert.Equal(new Position(72, 72), name.Position);

@@ -156,10 +156,16 @@ public class ScriptTests
             Assert.Equal(FileLaunchType.Temp, sent.LaunchType);
             Assert.Equal("hello", File.ReadAllText(sent.Path));
 
+            // The name given to importDataObject is stored with the file, so a reload still finds it.
+            TestDocument.Update(document, "s.target", "later");
+            Assert.True(document.Open(document.Fetch(false), "again.json"));
+            Click("s.export");
+            Assert.Equal("hello", File.ReadAllText(sentFiles[1].Path));
+
             pickedFile = "tool.exe";
             File.WriteAllText(pickedFile, "MZ");
             Click("s.attach");
-            Assert.Single(sentFiles);
+            Assert.Equal(2, sentFiles.Count);
         }
         finally
         {

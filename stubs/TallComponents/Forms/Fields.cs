@@ -5,6 +5,8 @@ using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Linq;
 using System.Text.Json.Serialization;
+using System.Xml;
+using System.Xml.Linq;
 using TallComponents.PDF.Annotations.Widgets;
 using TallComponents.PDF.Colors;
 using TallComponents.PDF.Forms.Fields;
@@ -214,7 +216,14 @@ namespace TallComponents.PDF.Forms.Fields
 
     public class PushButtonField : Field
     {
-        internal override string DisplayText(Widget widget) => (widget as PushButtonWidget)?.Label;
+        internal override string DisplayText(Widget widget) => Text((widget as PushButtonWidget)?.Label);
+
+        // An XFA rich-text label (XHTML) is drawn as its text; a plain label as it is.
+        private static string Text(string label)
+        {
+            if (label?.TrimStart().StartsWith("<") != true) return label;
+            try { return XElement.Parse(label).Value; } catch (XmlException) { return label; }
+        }
     }
 
     public class ImageField : Field

@@ -65,7 +65,8 @@ internal sealed class ScriptRun(JavaScriptFactory factory, Document document, Fi
         return document.Fields[name] ?? document.Fields.FirstOrDefault(f => f.FullName != null && f.FullName.EndsWith("." + name));
     }
 
-    internal string SomOf(JsValue value) => value is ObjectWrapper { Target: FieldObject f } ? f.Field.FullName : Str(value);
+    // A field object or a name resolved as resolveNode does gives the field's full name; a name of no field stays as it is.
+    internal string SomOf(JsValue value) => value is ObjectWrapper { Target: FieldObject f } ? f.Field.FullName : Find(Str(value))?.FullName ?? Str(value);
 
     // Reads <name>value</name> elements (any nesting) into the fields.
     internal void ImportXml(string path)

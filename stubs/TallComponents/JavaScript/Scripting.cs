@@ -123,8 +123,6 @@ public class XFAHost
 
 public class Doc
 {
-    private readonly Dictionary<string, EmbeddedFile> importedFiles = new();
-
     protected Doc(Document document) => PdfDocument = document;
 
     internal Document PdfDocument { get; }
@@ -135,9 +133,7 @@ public class Doc
         byte[] data;
         try { data = File.ReadAllBytes(path); }
         catch (UnauthorizedAccessException ex) { throw new IOException(ex.Message, ex); }
-        var file = new EmbeddedFile { FileName = Path.GetFileName(path), Data = data };
-        PdfDocument.EmbeddedFiles.Add(file);
-        importedFiles[name ?? file.FileName] = file;
+        PdfDocument.EmbeddedFiles.Add(new EmbeddedFile { FileName = Path.GetFileName(path), Data = data, Name = name });
         return true;
     }
 
@@ -153,8 +149,8 @@ public class Doc
         public void ExportDataObject(JsValue cName = null, JsValue nLaunch = null)
         {
             var name = Str(Arg(cName, "cName", cName));
-            var file = doc.importedFiles.GetValueOrDefault(name ?? "")
-                ?? doc.PdfDocument?.EmbeddedFiles.FirstOrDefault(f => f.FileName == name);
+            var files = doc.PdfDocument?.EmbeddedFiles;
+            var file = files?.LastOrDefault(f => name != null && f.Name == name) ?? files?.FirstOrDefault(f => f.FileName == name);
             if (file != null) doc.ExportDataObject(file, false, Int(Arg(cName, "nLaunch", nLaunch), 0));
         }
 
