@@ -8,7 +8,7 @@ namespace CaldaTra;
 /// <summary>
 /// Calculates the difference between two contents, page by page. Each kind of item has its own detector;
 /// a null detector means the plain one: items are added and removed by their content, and widgets matched by
-/// type and name whose content differs are updated.
+/// type and name whose content differs are updated. A page on one side only, or of another size, is a change too.
 /// </summary>
 public class ChangeDetector
 {
@@ -37,6 +37,7 @@ public class ChangeDetector
             var page = new ChangeCollections.DifferencePage
             {
                 PageIndex = i,
+                PageChanged = b == null || a == null || b.Width != a.Width || b.Height != a.Height,
                 Widgets = widgetDetector?.DetectChanges(Items(b?.Widgets), Items(a?.Widgets)) ?? PlainWidgetChanges(Items(b?.Widgets), Items(a?.Widgets)),
                 Shapes = shapeDetector?.DetectChanges(Items(b?.Shapes), Items(a?.Shapes)) ?? PlainChanges(Items(b?.Shapes), Items(a?.Shapes)),
                 Annotations = annotationDetector?.DetectChanges(Items(b?.Annotations), Items(a?.Annotations)) ?? PlainChanges(Items(b?.Annotations), Items(a?.Annotations)),

@@ -44,8 +44,10 @@ public static class ChangeCollections
         public GenericChangesWithUpdates<BaseWidget> Widgets { get; set; } = new();
         public GenericChanges<BaseShape> Shapes { get; set; } = new();
         public GenericChanges<BaseAnnotation> Annotations { get; set; } = new();
+        /// <summary>The page is on one side only, or its size differs: a change even when it holds nothing.</summary>
+        internal bool PageChanged { get; init; }
 
-        public bool IsEmpty() =>
+        public bool IsEmpty() => !PageChanged &&
             Widgets.Added.Count + Widgets.Removed.Count + Widgets.Updated.Count
             + Shapes.Added.Count + Shapes.Removed.Count + Annotations.Added.Count + Annotations.Removed.Count == 0;
     }

@@ -4,6 +4,9 @@ using System.Linq;
 using System.Net;
 using System.Security;
 using System.Text;
+using System.Text.RegularExpressions;
+using System.Xml;
+using System.Xml.Linq;
 using CaldaTra.Native.Pdfkit;
 using TallComponents.PDF.Forms.Fields;
 
@@ -46,8 +49,7 @@ public class DocumentSubmission
             .Where(f => submitParams.IncludeEmpty || !string.IsNullOrEmpty(f.Value))
             .Select(f => (Name: f.FullName, Value: f.Value ?? ""))
             .ToList();
-        string Xml(string name, string value) => $"<{name}>{SecurityElement.Escape(value)}</{name}>";
-        string datasets = "<form1>" + string.Concat(values.Select(v => Xml(v.Name.Substring(v.Name.LastIndexOf('.') + 1), v.Value))) + "</form1>";
+        string datasets = DataXml(values).ToString(SaveOptions.DisableFormatting);
 
         (string contentType, string text) = submitParams.Format switch
         {
@@ -71,6 +73,28 @@ public class DocumentSubmission
             ContentType = contentType,
             Body = text == null ? docProxy.GetBinary() : encoding.GetBytes(text),
         };
+    }
+
+    /// <summary>
+    /// The values as XML: each dotted part of a full name is an element, SOM indexes such as [0] dropped. The one
+    /// subform all names start with is the root; values without one share a form1 root.
+    /// </summary>
+    private static XElement DataXml(IEnumerable<(string Name, string Value)> values)
+    {
+        var data = new XElement("form1");
+        foreach (var (name, value) in values)
+        {
+            var parts = Regex.Replace(name, @"\[\d+\]", "").Split('.').Select(XmlConvert.EncodeLocalName).ToList();
+            var parent = data;
+            foreach (var part in parts.SkipLast(1))
+            {
+                var child = parent.Element(part);
+                if (child == null) parent.Add(child = new XElement(part));
+                parent = child;
+            }
+            parent.Add(new XElement(parts[^1], value));
+        }
+        return data.Elements().Count() == 1 && data.Elements().First().HasElements ? data.Elements().First() : data;
     }
 
     private static string FdfEscape(string text) => text.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)");

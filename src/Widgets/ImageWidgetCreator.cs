@@ -17,6 +17,8 @@ public class ImageWidgetCreator : WidgetCreator
         {
             Name = field.FullName,
             HasImage = field.ImageData?.Length > 0,
+            // The stored image as base64, the form UpdateWidgets takes, so the message changes with the image.
+            Value = field.ImageData?.Length > 0 ? Convert.ToBase64String(field.ImageData) : null,
             ImageFormat = format == Messages.ImageFormat.Png ? "png" : format == Messages.ImageFormat.Jpeg ? "jpeg" : null,
             Tooltip = field.ToolTip,
             Visuals = new BaseVisualSettings()

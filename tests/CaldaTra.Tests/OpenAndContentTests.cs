@@ -119,6 +119,21 @@ public class OpenAndContentTests
     }
 
     [Fact]
+    public void BlankPagesAreContent()
+    {
+        static byte[] Blank(int pages) => Encoding.UTF8.GetBytes("{\"type\":\"xfa\",\"pages\":[" + string.Join(",", Enumerable.Repeat("{\"width\":612,\"height\":792}", pages)) + "]}");
+        var document = new XfaDocument();
+
+        Assert.True(document.Open(Blank(1)));
+        Assert.Single(document.GetContent().Pages);
+        Assert.Empty(document.GetShapes(0));
+        Assert.Empty(document.GetAnnotations(0));
+
+        Assert.True(document.Open(Blank(2)));
+        Assert.Equal(2, document.GetContent().Pages.Count);
+    }
+
+    [Fact]
     public void RequestPagesRaisesTheNumbersAsked()
     {
         var document = TestDocument.Open("xfa-form.json");

@@ -186,10 +186,10 @@ public class ScriptTests
 
         string Body(int i) => Encoding.UTF8.GetString(submissions[i].SubmitResult.Body);
         Assert.Equal("https://example.com/xml", submissions[0].SubmitResult.Target);
-        Assert.Contains("<target>Ada &amp; Co</target>", Body(0));
-        Assert.DoesNotContain("<empty>", Body(0));
+        Assert.Equal("<s><target>Ada &amp; Co</target><addr><city>Paris</city></addr><upper>ab</upper></s>", Body(0));
         Assert.Contains("xdp:xdp", Body(1));
-        Assert.Equal("s.target=Ada+%26+Co&s.empty=&s.upper=ab&s.choice=", Body(2));
+        Assert.Contains("<xfa:data><s><target>Ada &amp; Co</target><addr><city>Paris</city></addr><empty></empty>", Body(1));
+        Assert.Equal("s.target=Ada+%26+Co&s.addr%5B0%5D.city=Paris&s.empty=&s.upper=ab&s.choice=", Body(2));
         Assert.Contains("/T (s.target) /V (Ada & Co)", Body(3));
     }
 

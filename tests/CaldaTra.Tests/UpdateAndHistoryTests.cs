@@ -51,6 +51,19 @@ public class UpdateAndHistoryTests
         Assert.Equal("form1.photo", Assert.Single(document.LastChange().Pages[0].Widgets.Updated).Name);
     }
 
+    [Fact]
+    public void UndoingAnImageUpdateReportsTheImageBack()
+    {
+        var document = TestDocument.Open("xfa-form.json");
+        var first = Convert.ToBase64String(new byte[] { 0xFF, 0xD8, 0xFF, 0xE0, 1 });
+        TestDocument.Update(document, "form1.photo", first);
+        TestDocument.Update(document, "form1.photo", Convert.ToBase64String(new byte[] { 0xFF, 0xD8, 0xFF, 0xE0, 2 }));
+
+        document.GetHistory().Undo();
+
+        Assert.Equal(first, Assert.Single(document.LastChange().Pages[0].Widgets.Updated).Value);
+    }
+
     [Theory]
     [InlineData("form1.name", "Ann")]
     [InlineData("form1.agree", "maybe")]

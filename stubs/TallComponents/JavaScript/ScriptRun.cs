@@ -79,11 +79,24 @@ internal sealed class ScriptRun(JavaScriptFactory factory, Document document, Fi
         }
     }
 
-    // The field values as <form1><name>value</name>...</form1>, wrapped in xdp:xdp/xfa:datasets/xfa:data when xdp.
+    // The field values as XML, each dotted part of a full name an element (SOM indexes dropped), under the one subform
+    // all names start with, else under form1; wrapped in xdp:xdp/xfa:datasets/xfa:data when xdp.
     internal static XElement DataXml(Document document, bool xdp)
     {
-        var form = new XElement("form1", document.Fields.OfType<ValueField>()
-            .Select(f => new XElement(XmlConvert.EncodeLocalName(f.FullName.Split('.').Last()), f.Value ?? "")));
+        var data = new XElement("form1");
+        foreach (var field in document.Fields.OfType<ValueField>())
+        {
+            var parts = Regex.Replace(field.FullName, @"\[\d+\]", "").Split('.').Select(XmlConvert.EncodeLocalName).ToList();
+            var parent = data;
+            foreach (var part in parts.SkipLast(1))
+            {
+                var child = parent.Element(part);
+                if (child == null) parent.Add(child = new XElement(part));
+                parent = child;
+            }
+            parent.Add(new XElement(parts[^1], field.Value ?? ""));
+        }
+        var form = data.Elements().Count() == 1 && data.Elements().First().HasElements ? data.Elements().First() : data;
         if (!xdp) return form;
         XNamespace x = "http://ns.adobe.com/xdp/", d = "http://www.xfa.org/schema/xfa-data/1.0/";
         return new XElement(x + "xdp", new XAttribute(XNamespace.Xmlns + "xdp", x),
