@@ -85,8 +85,8 @@ public class OpenAndContentTests
         Assert.Contains("PathShape", shapeKinds);
         Assert.Contains("PictureShape", shapeKinds);
         Assert.Contains("ArcPathShape", shapeKinds);
-        // The rich-text button and the signature bring their appearance on an XFA page, under their z-order roots.
-        Assert.Contains(page.Shapes.Added, s => s.ID.StartsWith("shape_0_15"));
+        // The rich-text button brings its appearance on an XFA page, under its z-order root, with the label's text.
+        Assert.Contains(page.Shapes.Added.OfType<TextShape>(), s => s.ID.StartsWith("shape_0_15") && s.Text == "Rich");
 
         Assert.Equal(new[] { "LinkAnnotation", "PopupAnnotation", "SquareAnnotation", "TextAnnotation", "TextAnnotation" },
             page.Annotations.Added.Select(a => a.GetType().Name).OrderBy(n => n));

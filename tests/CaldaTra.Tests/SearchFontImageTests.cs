@@ -109,7 +109,6 @@ public class SearchFontImageTests
     {
         var shapes = TestDocument.Open("xfa-form.json").GetShapes(0);
 
-        Assert.Contains(shapes.OfType<TextShape>(), s => s.ID.StartsWith("shape_0_15") && s.Text == "Rich");
         Assert.Contains(shapes, s => s.ID.StartsWith("shape_0_17"));
         Assert.DoesNotContain(shapes, s => s.ID.StartsWith("shape_0_14"));
     }
