@@ -61,9 +61,12 @@ internal sealed class ScriptRun(JavaScriptFactory factory, Document document, Fi
     internal Field Find(string name)
     {
         if (document == null || string.IsNullOrEmpty(name)) return null;
-        name = Regex.Replace(name, @"\[\d+\]", "");
+        name = WithoutIndexes(name);
         return document.Fields[name] ?? document.Fields.FirstOrDefault(f => f.FullName != null && f.FullName.EndsWith("." + name));
     }
+
+    // SOM indexes such as [0] are dropped: a field is named without them.
+    private static string WithoutIndexes(string name) => Regex.Replace(name, @"\[\d+\]", "");
 
     // A field object or a name resolved as resolveNode does gives the field's full name; a name of no field stays as it is.
     internal string SomOf(JsValue value) => value is ObjectWrapper { Target: FieldObject f } ? f.Field.FullName : Find(Str(value))?.FullName ?? Str(value);
@@ -86,7 +89,7 @@ internal sealed class ScriptRun(JavaScriptFactory factory, Document document, Fi
         var data = new XElement("form1");
         foreach (var field in document.Fields.OfType<ValueField>())
         {
-            var parts = Regex.Replace(field.FullName, @"\[\d+\]", "").Split('.').Select(XmlConvert.EncodeLocalName).ToList();
+            var parts = WithoutIndexes(field.FullName).Split('.').Select(XmlConvert.EncodeLocalName).ToList();
             var parent = data;
             foreach (var part in parts.SkipLast(1))
             {
