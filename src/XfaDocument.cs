@@ -111,8 +111,7 @@ namespace CaldaTra
         {
             docProxy = new PdfKitDocProxy(new WelvitorHostManager(this));
             // The handler runs on every load, including reloads from history and signing.
-            // Submission and the widget-change hooks are rebuilt against the document that was
-            // just loaded.
+            // Submission is rebuilt against the document that was just loaded.
             docProxy.DocumentLoaded += (sender, args) =>
             {
                 // The type warning only appears during Open(), and only when the caller asked for
@@ -124,15 +123,16 @@ namespace CaldaTra
 
                 documentSubmission = new DocumentSubmission(docProxy);
                 docProxy.Fields.XfaSubmit += XfaSubmitCallback;
-                // Names gathered here stay pending until UpdateContentIfDifferent or UpdateWidgets
-                // clears them. DetectChanges reports them as updated.
-                docProxy.WidgetsChanged += (a, b) =>
+            };
+            // Names gathered here stay pending until UpdateContentIfDifferent or UpdateWidgets
+            // clears them. DetectChanges reports them as updated. The proxy outlives each load, so
+            // this is added once.
+            docProxy.WidgetsChanged += (a, b) =>
+            {
+                foreach (string changedName in b.ChangedWidgetNames)
                 {
-                    foreach (string changedName in b.ChangedWidgetNames)
-                    {
-                        changedWidgetNames.Add(changedName);
-                    }
-                };
+                    changedWidgetNames.Add(changedName);
+                }
             };
             // The change detector is given this instance, so the DetectChanges method below
             // produces widget differences for the content handler.
@@ -198,7 +198,7 @@ namespace CaldaTra
                 try
                 {
                     // Writes over any earlier temp file with the same name. If the write fails,
-                    // the event is still raised with this path.
+                    // no event is raised.
                     path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), fileName);
                     using (var fileStream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None))
                     {
@@ -208,11 +208,11 @@ namespace CaldaTra
                 catch (Exception ex)
                 {
                     Log.Error(ex, "An error occurred.");
+                    return;
                 }
             }
 
-            // Raised on both branches and even after a failed write, so the receiver may get a
-            // path to a file that is missing or incomplete.
+            // Raised on both branches once the file is written.
             SendFileRequested?.Invoke(this, new SendFileEventArgs(path, fileData, allowAuthorization, warnIfNotPdf, launchType));
         }
 
@@ -557,9 +557,9 @@ namespace CaldaTra
                     // text-shape conversion registers embedded fonts through it.
                     _embeddedFontManager = new EmbeddedFontManager(docProxy.UnderlyingDocument);
                     contentHandler.UpdateIfDifferent(GenerateContent(false), null);
-                    // Adding the handler again after an earlier Close() is balanced by the removal
-                    // in Close(). Two Open() calls with no Close() between them would add it
-                    // twice.
+                    // Removed first, so two Open() calls with no Close() between them add it once;
+                    // the removal in Close() balances it.
+                    SignatureWidgetCreator.DocumentSigned -= OnDocumentSigned;
                     SignatureWidgetCreator.DocumentSigned += OnDocumentSigned;
 
                     var contentWithBinary = new ContentWithBinary
@@ -828,11 +828,10 @@ namespace CaldaTra
         }
 
         /// <summary>
-        /// Static and shared across instances, like the shape and widget creators.
-        /// InitializeAnnotations replaces it with creators that are bound to the newest instance's
-        /// ID provider.
+        /// One per instance, unlike the shape and widget creators, because InitializeAnnotations
+        /// binds the creators to this instance's ID provider.
         /// </summary>
-        private static Dictionary<Type, AnnotationCreator> annotationCreators = null;
+        private Dictionary<Type, AnnotationCreator> annotationCreators = null;
 
         private void RegisterCreator<ImplementationType, NativeType, CreatorType>()
             where ImplementationType : Annotation
@@ -971,7 +970,7 @@ namespace CaldaTra
             List<BaseAnnotation> result = new List<BaseAnnotation>();
             foreach (var tcAnnotation in tcAnnotations.Values)
             {
-                if (annotationCreators.TryGetValue(tcAnnotation.Annotation.GetType(), out var creator))
+                if (document.annotationCreators.TryGetValue(tcAnnotation.Annotation.GetType(), out var creator))
                 {
                     var baseAnnotation = creator.Create(page, tcAnnotation.Annotation, document);
                     if (baseAnnotation != null)
