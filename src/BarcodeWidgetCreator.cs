@@ -52,7 +52,7 @@ namespace CaldaTra
 
             // The numeric and string fallbacks (data length 20, module height 3, module width 60,
             // ratios "1" and "2.5") are used only when Properties is null.
-            BaseWidget widgetResult = new BarcodeWidget
+            return new BarcodeWidget
             {
                 Name = field.FullName,
                 BarcodeType = field.Properties?.Type ?? "unknown",
@@ -79,8 +79,6 @@ namespace CaldaTra
                 WideNarrowRatio = field.Properties?.WideNarrowRatio ?? "2.5",
                 Visuals = new BaseVisualSettings()
             };
-
-            return widgetResult;
         }
 
         public override bool Update(Field field, UpdateParamaters updateParameters)

@@ -19,15 +19,13 @@ namespace CaldaTra
         {
             var field = widget.Field as CheckBoxField;
     
-            var checkBoxWidget = new CheckboxWidget
+            return new CheckboxWidget
             {
                 Name = field.FullName,
                 Checked = field.Value == field.OnValue,
                 Tooltip = field.ToolTip,
                 Visuals = new CheckBoxVisualSettings()
             };
-
-            return checkBoxWidget;
         }
 
         public override bool Update(Field field, UpdateParamaters updateParameters)

@@ -41,7 +41,7 @@ namespace CaldaTra
                     break;
             }
 
-            BaseWidget widgetResult = new DateTimeWidget
+            return new DateTimeWidget
             {
                 Name = field.FullName,
                 Value = datetimeValue,
@@ -53,8 +53,6 @@ namespace CaldaTra
                 Comb = field.Comb,
                 Visuals = new BaseVisualSettings()
             };
-
-            return widgetResult;
         }
 
         public override bool Update(Field field, UpdateParamaters updateParameters)

@@ -151,17 +151,13 @@ namespace CaldaTra
                     // A null edge stays null, so the client can keep the plain border for that
                     // side.
                     if (edge == null) return null;
-                    var color = Converters.ConvertColor(edge.BorderColor);
-                    StrokePattern pattern = ConvertStrokePattern(edge.Stroke);
-
-                    var result = new Edge
+                    return new Edge
                     {
-                        Color = color,
+                        Color = Converters.ConvertColor(edge.BorderColor),
                         Width = edge.Width,
                         Margin = edge.Margin,
-                        Pattern = pattern
+                        Pattern = ConvertStrokePattern(edge.Stroke)
                     };
-                    return result;
                 }
                 widget.Visuals.TopEdge = ConvertEdge(xfaInfo.TopEdge);
                 widget.Visuals.LeftEdge = ConvertEdge(xfaInfo.LeftEdge);

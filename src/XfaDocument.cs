@@ -745,7 +745,6 @@ namespace CaldaTra
             if (navigationType == Messages.NavigationType.SetFocus)
             {
 
-                var pages = docProxy.Pages;
                 var fields = docProxy.Fields;
                 // A missing widget index is treated as 0.
                 if (widgetIndex == null)
@@ -757,7 +756,7 @@ namespace CaldaTra
                 // navigation fail without raising the event.
                 if (fields.Contains(destination) && fields[destination].Widgets.Count > widgetIndex.GetValueOrDefault())
                 {
-                    var widget = (Annotation)fields[destination].Widgets[widgetIndex.GetValueOrDefault()];
+                    var widget = fields[destination].Widgets[widgetIndex.GetValueOrDefault()];
                     pageIndex = widget.Page.Index;
 
                     // For a radio button, the option's export name is passed along so the viewer
@@ -1139,7 +1138,6 @@ namespace CaldaTra
                 return;
             }
 
-            var page = docProxy.Pages[pageIndex];
             var creator = GetCreator<FileAttachmentAnnotation, FileAttachmentAnnotationCreator>();
             if (creator == null)
             {
@@ -1589,8 +1587,7 @@ namespace CaldaTra
             {
                 // Widget appearances are drawn in widget-local coordinates, and this translation
                 // moves them to the widget's page position.
-                Transform transform = new MatrixTransform(1, 0, 0, 1, widget.Left, widget.Bottom);
-                shapeCollection.Transform = transform;
+                shapeCollection.Transform = new MatrixTransform(1, 0, 0, 1, widget.Left, widget.Bottom);
                 ExtractShapes(shapeCollection, shapeList, currentIDRoot, pageIndex, currentZIndex, widget.Field.FullName);
             }
 
@@ -1639,7 +1636,7 @@ namespace CaldaTra
                             shape = pageObject.Shape,
                             id = id + GenerateShapeID(pageObject.Shape, count),
                             ZIndex = count,
-                            parent = (pageObject.Shape as Shape).Parent,
+                            parent = pageObject.Shape.Parent,
                             pageIdx = pageIndex
                         };
                         shapeList.Add(shapeData);
@@ -1651,8 +1648,7 @@ namespace CaldaTra
                     // signatures and rich-text push buttons also bring their drawn appearance.
                     if (ShouldGenerateShapesForWidget(pageObject.Widget))
                     {
-                        List<ExtractedShapeData> widgetShapeList = ExtractShapesFromWidget(pageObject.Widget, id, pageIndex, currentZIndex: count);
-                        shapeList.AddRange(widgetShapeList);
+                        shapeList.AddRange(ExtractShapesFromWidget(pageObject.Widget, id, pageIndex, currentZIndex: count));
                     }
                 }
                 count++;
@@ -1672,8 +1668,7 @@ namespace CaldaTra
                     var shapeCollection = widget.CreateShapes(TallComponents.PDF.Annotations.UserState.Normal);
                     if (shapeCollection != null)
                     {
-                        Transform transform = new MatrixTransform(1, 0, 0, 1, widget.Left, widget.Bottom);
-                        shapeCollection.Transform = transform;
+                        shapeCollection.Transform = new MatrixTransform(1, 0, 0, 1, widget.Left, widget.Bottom);
                         ExtractShapes(shapeCollection, shapeList, widget.Field.FullName + "_", pageIndex, zIndex: null);
                     }
                 }
@@ -2176,7 +2171,7 @@ namespace CaldaTra
                 changedWidgetNames.Remove(widget.Name);
             }
 
-            var genericChanges = new ChangeCollections.GenericChangesWithUpdates<BaseWidget>()
+            return new ChangeCollections.GenericChangesWithUpdates<BaseWidget>()
             {
                 // `after` - `before`
                 Added = after.Except(before, widgetShallowComparer).ToList(),
@@ -2187,7 +2182,6 @@ namespace CaldaTra
                 // otherwise unchanged, together with widgets whose constrained properties differ.
                 Updated = concurrentUpdates(changedWidgetNames, after).Union(diff).ToList()
             };
-            return genericChanges;
         }
 
         /// <summary>
