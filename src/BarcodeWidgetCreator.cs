@@ -68,7 +68,7 @@ namespace CaldaTra
                 PreprocessingAlgorithm = Converters.ConvertPreprocessingAlgorithm(field.Properties?.DataPreprocessing ?? 0),
                 NoOfRows = field.Properties?.DataRowCount ?? 0,
                 EndChar = field.Properties?.EndChar ?? "",
-                ErrorCorrection = field.Properties?.ErrorCorrectionLeven ?? "",
+                ErrorCorrection = field.Properties?.ErrorCorrectionLevel ?? "",
                 ModuleHeight = (float)(field.Properties?.ModuleHeight ?? 3),
                 ModuleWidth = (float)(field.Properties?.ModuleWidth ?? 60),
                 PrintCheckDigit = field.Properties?.PrintCheckDigit ?? false,

@@ -787,12 +787,12 @@ namespace CaldaTra
         }
 
 
-        public AlertResult RequestMessageBox(string type, string title, string decription, IList<string> buttonLabels)
+        public AlertResult RequestMessageBox(string type, string title, string description, IList<string> buttonLabels)
         {
             MessageBoxRequested?.Invoke(this, new MessageBoxEventArgs()
             {
                 ButtonLabels = buttonLabels,
-                Description = decription,
+                Description = description,
                 Title = title,
                 Type = type
             });
@@ -801,9 +801,9 @@ namespace CaldaTra
             return alertResultWaiter.Wait();
         }
 
-        public void RequestPrint(PrintParameters printParamaters)
+        public void RequestPrint(PrintParameters printParameters)
         {
-            PrintRequested?.Invoke(this, printParamaters);
+            PrintRequested?.Invoke(this, printParameters);
         }
 
         public void ExecuteMenuItem(MenuItem menuItem)

@@ -29,8 +29,8 @@ namespace CaldaTra
     {
         event EventHandler<DocumentUpdatedEventArgs> DocumentStateChanged;
         bool RequestNavigation(NavigationType navigationType, string destination, int? widgetIndex = null);
-        TallComponents.PDF.JavaScript.Scripting.AlertResult RequestMessageBox(string type, string title, string decription, IList<string> buttonLabels);
-        void RequestPrint(PrintParameters printParamaters);
+        TallComponents.PDF.JavaScript.Scripting.AlertResult RequestMessageBox(string type, string title, string description, IList<string> buttonLabels);
+        void RequestPrint(PrintParameters printParameters);
         IList<string> RequestFilePicker(FilePickerType type, string filter, bool allowMultipleFiles, bool allowAllFilesFilter);
         void SubmitDocument(DocumentSubmission.SubmitParams submitParams);
         void ExecuteMenuItem(MenuItem menuItem);

@@ -8,8 +8,6 @@ namespace CaldaTra.Tests;
 
 public class UpdateAndHistoryTests
 {
-    const string RedPixel = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8DwHwAFBQIAX8jx0gAAAABJRU5ErkJggg==";
-
     [Theory]
     [InlineData("form1.name", "Bob", "Bob")]
     [InlineData("form1.age", "43", "43")]

@@ -321,7 +321,7 @@ namespace TallComponents.PDF.Forms.Fields.Barcodes.Properties
         public PreprocessingKind DataPreprocessing { get; set; }
         public int DataRowCount { get; set; }
         public string EndChar { get; set; }
-        public string ErrorCorrectionLeven { get; set; }
+        public string ErrorCorrectionLevel { get; set; }
         public double ModuleHeight { get; set; }
         public double ModuleWidth { get; set; }
         public bool PrintCheckDigit { get; set; }
